@@ -47,7 +47,9 @@ while ((line = System.Console.ReadLine()) != null)
         case "equip": Equip(word[1]); break;
         case "holster": PlayerSingleton<PlayerInventory>.Instance.Equip(null); break;
         case "frames": Frames(int.Parse(word[1])); break;
-        case "wait": Frames((int)(float.Parse(word[1]) / Step)); break;
+        case "wait":
+            for (int i = (int)(float.Parse(word[1]) / Step); i > 0; i--, System.Threading.Thread.Sleep(16)) Frames(1);
+            break;
         case "save": SaveManager.Instance.Save(); break;
         case "unload": World.UnloadMain(); loader.SceneUnloaded(1, "Main"); break;
         case "load": World.BuildMain(save, code); loader.SceneLoaded(1, "Main"); Frames(2); break;

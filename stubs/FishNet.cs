@@ -239,7 +239,7 @@ namespace Il2CppFishNet.Managing
             var connections = new List<NetworkConnection>(ServerManager.Clients.Values);
             if (!IsServer) connections.Add(ClientManager.Connection);
             foreach (NetworkConnection connection in connections)
-                if (connection.Socket != null) Receive(connection);
+                if (connection.Socket is { Connected: true }) Receive(connection);
         }
 
         private void Receive(NetworkConnection connection)
