@@ -923,11 +923,12 @@ public sealed class Mod : MelonMod
     {
         // Ending a drag also zeroes the paint contact.
         if (dragCamera != null) paint?.Contact(Vector3.zero, 0f);
-        // Look is restored only if no game UI is open, matching ClosePicker.
+        // Look and the crosshair are restored only if no game UI is open, matching ClosePicker.
         if (dragCamera != null && dragCamera.activeUIElements.Count == 0)
         {
             dragCamera.SetCanLook(true);
             dragCamera.LockMouse(true);
+            if (HUD.InstanceExists) HUD.Instance.SetCrosshairVisible(true);
         }
         dragCamera = null;
         pointer = contact = Vector2.zero;

@@ -96,6 +96,7 @@ public class JobTests
         Input.Release(KeyCode.Mouse0);
         game.Frames(2);
         Assert.Equal(0, Session.Paint());
+        Assert.True(Il2CppScheduleOne.UI.HUD.Instance.CrosshairVisible);
     }
 
     [Fact]
