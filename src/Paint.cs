@@ -540,9 +540,18 @@ internal sealed class Paint : System.IDisposable
     ink = new Material(Shader.Find("Sprites/Default")) { mainTexture = texture };
     // Loaded strokes are drawn before networking starts; the host later sends them to each guest
     // that joins.
-    if (File.Exists(path)) Load();
-    // Connect throws when the bus cannot start, so construction fails with it.
-    Connect();
+    try
+    {
+      if (File.Exists(path)) Load();
+      // Connect throws when the bus cannot start, so construction fails with it.
+      Connect();
+    }
+    catch
+    {
+      // No instance is handed out to dispose later, so what was made so far is released here.
+      Dispose();
+      throw;
+    }
   }
 
   string Key(Collider surface)
@@ -1171,6 +1180,8 @@ internal sealed class Paint : System.IDisposable
     catch (System.Exception error)
     {
       waterFailed = true;
+      // A shader that failed its check is not kept, so a later instance checks it again.
+      filmShader = null;
       MelonLogger.Warning("Drip water unavailable, cleaning continues: " + error);
       return false;
     }
