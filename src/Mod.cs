@@ -1318,7 +1318,7 @@ public sealed class Mod : MelonMod
 
     // -- sudsy bubbles ------------------------------------------------------
 
-    private readonly System.Collections.Generic.List<UnityEngine.Color32> picked = new();
+    private readonly System.Collections.Generic.List<Color32> picked = new();
     /// <summary>
     /// Live suds; bubbles are capped at 210 by Foam.
     /// </summary>

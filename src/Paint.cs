@@ -12,7 +12,6 @@ using MelonLoader;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System.Linq;
 
 namespace Drip;
@@ -138,7 +137,7 @@ internal sealed class Paint : System.IDisposable
     /// </summary>
     public void Sort(int order)
     {
-      (obj.GetComponent<MeshRenderer>()).sortingOrder =
+      obj.GetComponent<MeshRenderer>().sortingOrder =
           System.Math.Min(32000, order);
     }
 
@@ -155,7 +154,7 @@ internal sealed class Paint : System.IDisposable
       mesh = new Mesh { name = water ? "Drip film" : "Drip stroke" };
       // Marked dynamic because Flush re-uploads the mesh whenever marks arrive.
       mesh.MarkDynamic();
-      (obj.AddComponent<MeshFilter>()).sharedMesh = mesh;
+      obj.AddComponent<MeshFilter>().sharedMesh = mesh;
       var renderer = obj.AddComponent<MeshRenderer>();
       renderer.sharedMaterial = ink;
       renderer.sortingOrder = order;
@@ -331,23 +330,23 @@ internal sealed class Paint : System.IDisposable
       // were already sent.
       if (times != null && (Dirty || retimed))
       {
-        if (Dirty) mesh.vertices = (Il2CppStructArray<Vector3>)pos.ToArray();
-        mesh.uv2 = (Il2CppStructArray<Vector2>)times.ToArray();
+        if (Dirty) mesh.vertices = pos.ToArray();
+        mesh.uv2 = times.ToArray();
         retimed = false;
         if (!Dirty) return;
         // Normals are uploaded for water, because it is shaded.
-        mesh.normals = (Il2CppStructArray<Vector3>)normals.ToArray();
+        mesh.normals = normals.ToArray();
       }
-      else if (recolor && !Dirty) mesh.colors32 = (Il2CppStructArray<Color32>)colors.ToArray();
+      else if (recolor && !Dirty) mesh.colors32 = colors.ToArray();
       // A paint mesh with only alpha changes takes the colour-only upload above. A dirty mesh gets
       // its colours in the full upload below, so recolor is cleared in either case.
       recolor = false;
       if (!Dirty) return;
-      if (times == null) mesh.vertices = (Il2CppStructArray<Vector3>)pos.ToArray();
-      mesh.uv = (Il2CppStructArray<Vector2>)uv.ToArray();
-      mesh.colors32 = (Il2CppStructArray<Color32>)colors.ToArray();
+      if (times == null) mesh.vertices = pos.ToArray();
+      mesh.uv = uv.ToArray();
+      mesh.colors32 = colors.ToArray();
       // Triangles are set after the vertex array, so every index they hold is already in range.
-      mesh.triangles = (Il2CppStructArray<int>)indices.ToArray();
+      mesh.triangles = indices.ToArray();
       mesh.RecalculateBounds();
       Dirty = false;
     }
@@ -743,7 +742,7 @@ internal sealed class Paint : System.IDisposable
           Point = Read(reader),
           Normal = Read(reader),
           Radius = reader.ReadSingle(),
-          Ink = new UnityEngine.Color32(reader.ReadByte(), reader.ReadByte(), reader.ReadByte(), reader.ReadByte())
+          Ink = new Color32(reader.ReadByte(), reader.ReadByte(), reader.ReadByte(), reader.ReadByte())
         }));
       Insert(stroke);
       // Counted as already sent, so ReceiveClient packs every loaded mark for each guest that
@@ -1069,7 +1068,7 @@ internal sealed class Paint : System.IDisposable
         Point = Read(reader),
         Normal = Read(reader),
         Radius = reader.ReadSingle(),
-        Ink = new UnityEngine.Color32(reader.ReadByte(), reader.ReadByte(),
+        Ink = new Color32(reader.ReadByte(), reader.ReadByte(),
           reader.ReadByte(), reader.ReadByte())
       };
       // Points must lie within 1e7 of the origin, and a normal's squared length must be within
