@@ -24,7 +24,7 @@ internal sealed class Paint : System.IDisposable
   /// Most marks one packet may carry: Pack ends a run here, and Apply rejects payloads longer than
   /// this many 32-byte marks. For example, 200 marks on one surface go out as runs of 96, 96 and 8.
   /// </summary>
-  const int BatchVertices = 96;
+  const int MarksPerPacket = 96;
   /// <summary>Radius of the erasing stamp.</summary>
   public const float WipeRadius = 0.119f;
 
@@ -774,11 +774,11 @@ internal sealed class Paint : System.IDisposable
     {
       // The last level also carries ':index', so it is split on both separators; the second piece
       // is always the sibling index.
-      var step2 = route[step].Split('#', ':');
-      step2[0] = System.Uri.UnescapeDataString(step2[0]);
-      int at = int.Parse(step2[1]);
+      var level = route[step].Split('#', ':');
+      level[0] = System.Uri.UnescapeDataString(level[0]);
+      int at = int.Parse(level[1]);
       var child = at < node.childCount ? node.GetChild(at) : null;
-      node = child != null && child.name == step2[0] ? child : node.Find(step2[0]);
+      node = child != null && child.name == level[0] ? child : node.Find(level[0]);
     }
     if (node == null)
     {
@@ -894,13 +894,13 @@ internal sealed class Paint : System.IDisposable
   static string Pack(Stroke s, int start, int limit, out int end)
   {
     // Packet layout, base64 encoded: 16-byte id, author, order, index of the first mark, surface
-    // key, then 32 bytes per mark. A run stops at limit, at BatchVertices marks, or where the
+    // key, then 32 bytes per mark. A run stops at limit, at MarksPerPacket marks, or where the
     // surface changes, and end tells where the next run starts.
     using var memory = new MemoryStream();
     using var writer = new BinaryWriter(memory);
     string surface = s.Marks[start].surface;
     end = start + 1;
-    while (end < limit && end - start < BatchVertices
+    while (end < limit && end - start < MarksPerPacket
       && s.Marks[end].surface == surface) end++;
     writer.Write(s.Id.ToByteArray());
     writer.Write(s.Author);
@@ -1051,13 +1051,13 @@ internal sealed class Paint : System.IDisposable
     int order = reader.ReadInt32();
     int start = reader.ReadInt32();
     string surface = reader.ReadString();
-    // What follows the header must be whole 32-byte marks, no more than BatchVertices of them. A
+    // What follows the header must be whole 32-byte marks, no more than MarksPerPacket of them. A
     // guest's packet must name that guest as author, and the key must be shaped like one Key
     // makes.
     long payload = memory.Length - memory.Position;
     if (id == System.Guid.Empty || author.Length > 128
       || (sender != null && sender != author)
-      || payload <= 0 || payload % 32 != 0 || payload > 32 * BatchVertices
+      || payload <= 0 || payload % 32 != 0 || payload > 32 * MarksPerPacket
       || surface.Length > 4096 || !surface.StartsWith("/") || !surface.Contains(':'))
       throw new InvalidDataException("Invalid Drip stroke header");
     var marks = new System.Collections.Generic.List<Mark>();
