@@ -378,7 +378,7 @@ public sealed class Mod : MelonMod
         // Projects a world radius to pixels as height × r / (2d tan(fov/2)); at 1080 px, 60° and d
         // = 1 m the sponge's 0.119 m gives about 111 px.
         preview = touching
-            ? height * (spongeHeld ? 0.119f : Radius(touched.distance)) /
+            ? height * (spongeHeld ? Paint.WipeRadius : Radius(touched.distance)) /
               (2f * touched.distance * Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad * 0.5f))
             : 0f;
         if (spongeHeld)
@@ -889,7 +889,7 @@ public sealed class Mod : MelonMod
         LoggerInstance.Msg("Registered " + id);
     }
 
-    private void Give(PlayerInventory inv, string id = "dripcan")
+    private void Give(PlayerInventory inv, string id = CanId)
     {
         // Adds one item only if none is held, reporting a full inventory, then equips the first
         // hotbar slot holding that ID unless it is already equipped.
@@ -1260,7 +1260,7 @@ public sealed class Mod : MelonMod
         // Removes wet patches within 0.119 m, the sponge radius also used for the brush ring,
         // whose face is within about 52° of the hit.
         wetPaint.RemoveAll(patch => patch.Surface == surface && Vector3.Dot(patch.Normal, normal) > 0.62f &&
-            Vector3.Scale(point - patch.Point, scale).sqrMagnitude <= 0.014161001f);
+            Vector3.Scale(point - patch.Point, scale).sqrMagnitude <= Paint.WipeRadius * Paint.WipeRadius);
     }
 
     // -- wiping -------------------------------------------------------------
@@ -1313,7 +1313,7 @@ public sealed class Mod : MelonMod
         // Drips within 0.119 m of a spot that actually lost paint are removed with it.
         if (paint.Scrub(h, picked))
             runs.RemoveAll(run => run.Hit.collider == h.collider &&
-                (run.Hit.point - h.point).sqrMagnitude < 0.014161001f);
+                (run.Hit.point - h.point).sqrMagnitude < Paint.WipeRadius * Paint.WipeRadius);
     }
 
     // -- sudsy bubbles ------------------------------------------------------
