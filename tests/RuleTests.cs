@@ -1,4 +1,4 @@
-// The rules, branches and error paths that the jobs rest on, in Paint, NativeBus and Mod.
+// The rules, branches and error paths that the features rest on, in Paint, NativeBus and Mod.
 using System.IO;
 using System.Linq;
 using Il2CppFishNet;

@@ -1,4 +1,4 @@
-// One short test a job of ../shared/jobs.md, each through Drip.Mod as the host starts it.
+// One short test per feature of Drip, each through Drip.Mod as the host starts it.
 using System.Linq;
 using Il2CppFishNet;
 using Il2CppFishNet.Managing;
@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Drip.Tests;
 
-public class JobTests
+public class FeatureTests
 {
     [Fact]
     public void ItemsAreRegisteredWithIconsAndViewModels()
